@@ -1,0 +1,10 @@
+using Xunit;
+
+public class FunkyTypeTests
+{
+    [Fact]
+    public void NewFunkyTypeIsTwo()
+    {
+        Assert.Equal("2", new FunkyType().Funky);
+    }
+}
