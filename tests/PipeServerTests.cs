@@ -14,7 +14,7 @@ public class PipeServerTests
 
     static Process Start(string tmpDir)
     {
-        var info = new ProcessStartInfo("mono", Path.Combine(Root, "002_PipeServer/bin/Debug/net48/PipeServer.exe"))
+        var info = new ProcessStartInfo("mono", Path.Combine(Root, "PipeServer/bin/Debug/net48/PipeServer.exe"))
         {
             UseShellExecute = false,
             RedirectStandardOutput = true
