@@ -61,13 +61,13 @@ namespace PipeServer
                 int bytesWritten;
                 // The pipe is in message mode, so each WriteFile reaches the client as one
                 // separate message.
-                var res = NativeMethods.WriteFile(handle, command, command.Length, out bytesWritten, IntPtr.Zero);
+                NativeMethods.WriteFile(handle, command, command.Length, out bytesWritten, IntPtr.Zero);
 
                 // "terminate" goes as its own message after "set", so the client applies the
                 // variable before it stops.
                 command = Encoding.Unicode.GetBytes("terminate\0");
                 Console.WriteLine("Terminating pipe server");
-                res = NativeMethods.WriteFile(handle, command, command.Length, out bytesWritten, IntPtr.Zero);
+                NativeMethods.WriteFile(handle, command, command.Length, out bytesWritten, IntPtr.Zero);
 
                 Console.WriteLine("Pipe server exiting");
             }
